@@ -165,9 +165,9 @@ namespace Example08_Clockgroup2
                 // index % NUM the row, so 13 maps to x = 3*70 = 210, y = 1*70 = 70.
                 int x = ORDER[i] / NUM * SIZE;
                 int y = ORDER[i] % NUM * SIZE;
-                // X is the absolute target column because the translation is added on top of
-                // INI_X, which leaves each tile INI_X (100 px) left of DST_X + x.
-                _piece[i].DestX = DST_X + x;
+                // The tile already sits at INI_X, so the X translation is the target column minus
+                // INI_X, for example 183 + 70 - (-100) = 353.
+                _piece[i].DestX = DST_X + x - INI_X;
                 // The tile already sits at INI_Y, so the Y translation is the row offset minus
                 // INI_Y, for example 70 - 105 = -35.
                 _piece[i].DestY = y - INI_Y;
