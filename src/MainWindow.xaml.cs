@@ -210,7 +210,7 @@ namespace Example08_Clockgroup2
                 var bitmap = new Bitmap(fname);
                 // The first frame creates the stream with its size and rate; every later frame is
                 // appended to it.
-                if (aviStream == null) aviStream = aviManager.AddVideoStream(true, (double)fps, bitmap);
+                if (aviStream == null) aviStream = aviManager.AddVideoStream(true, fps, bitmap);
                 else aviStream.AddFrame(bitmap);
                 bitmap.Dispose();
             }
