@@ -187,7 +187,7 @@ namespace Example08_Clockgroup2
             const int fps = 48;
             // 18 s covers the 17 s of animation plus a second of the finished picture; 48 fps * 18
             // gives 864 frames.
-            const int sec = 15 + 3;
+            const int sec = 18;
             const int frames = fps * sec;
             var times = Enumerable.Range(0, frames).Select(t => t / (double)fps);
             var aviManager = new AviManager(filepath, false);
